@@ -566,7 +566,7 @@ namespace MigrateSQLToAzure
         /// Wraps a name in brackets and doubles any closing bracket inside it. For example, a]b
         /// becomes [a]]b]. Null gives [].
         /// </summary>
-        private static string QuoteName(string name)
+        internal static string QuoteName(string name)
         {
             return "[" + (name ?? string.Empty).Replace("]", "]]") + "]";
         }
