@@ -455,6 +455,7 @@ namespace MigrateSQLToAzure
             this.database.Name = "database";
             this.database.Size = new System.Drawing.Size(149, 21);
             this.database.TabIndex = 35;
+            this.database.SelectedIndexChanged += new System.EventHandler(this.database_SelectedIndexChanged);
             // 
             // label5
             // 

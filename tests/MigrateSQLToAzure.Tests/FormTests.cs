@@ -7,8 +7,9 @@ namespace MigrateSQLToAzure.Tests
     public class FormTests
     {
         [Fact]
-        public void LoadListsTheDatabaseTypesWithBasicChosenAndNoServerWithoutBrowser()
+        public void LoadListsTheDatabaseTypesWithBasicChosenAndTheLocalInstance()
         {
+            using (new StandIn())
             using (FormDriver driver = new FormDriver())
             {
                 driver.Call("Form1_Load");
@@ -16,7 +17,32 @@ namespace MigrateSQLToAzure.Tests
                 ComboBox types = driver.Get<ComboBox>("DatabaseSpecCombo");
                 Assert.Equal(new object[] { "Basic", "Business", "Default", "Premium", "Standard", "Web" }, types.Items.Cast<object>());
                 Assert.Equal("Basic", types.SelectedItem);
-                Assert.Empty(driver.Get<ComboBox>("SqlCombo").Items);
+                Assert.Equal(new object[] { @"localhost\SQLEXPRESS" }, driver.Get<ComboBox>("SqlCombo").Items.Cast<object>());
+            }
+        }
+
+        [Fact]
+        public void PickingAServerListsItsDatabasesAndThePickGoesToAzureDatabase()
+        {
+            using (new StandIn())
+            using (FormDriver driver = new FormDriver())
+            {
+                ComboBox servers = driver.Get<ComboBox>("SqlCombo");
+                ComboBox databases = driver.Get<ComboBox>("database");
+                servers.Items.Add(@"localhost\SQLEXPRESS");
+                servers.SelectedIndex = 0;
+                driver.Call("SqlCombo_SelectionChangeCommitted");
+
+                Assert.Equal(new object[] { "master", "orderserver" }, databases.Items.Cast<object>());
+                Assert.Equal("orderserver", databases.SelectedItem);
+                databases.SelectedIndex = 0;
+                Assert.Equal("master", driver.Text("AzureDatabase"));
+                Assert.False(driver.Get<TextBox>("SourceConnection").Enabled);
+
+                servers.Items.Add(@"localhost\NOSUCH");
+                servers.SelectedIndex = 1;
+                driver.Call("SqlCombo_SelectionChangeCommitted");
+                Assert.Empty(databases.Items);
             }
         }
 
