@@ -777,10 +777,9 @@ namespace MigrateSQLToAzure
 
             if ((!LocalServer))
             {
-                // Only arguments 0, 2, 3 and 5 are used here. User ID is always "sa" from argument
-                // 4, and TrustServerCertificate is False from argument 5. UserConnection.Text
-                // (argument 1) is not referenced.
-                SourceConnectionString = string.Format("Data Source={0};Initial Catalog={2};User ID={4};Password={3};Connect Timeout=360;Encrypt=True;TrustServerCertificate={5}", SourceConnection.Text, UserConnection.Text, AzureDatabase.Text, SourcePassword, "sa", false);
+                // User ID is argument 1, the text of UserConnection, and TrustServerCertificate is
+                // False from argument 5.
+                SourceConnectionString = string.Format("Data Source={0};Initial Catalog={2};User ID={1};Password={3};Connect Timeout=360;Encrypt=True;TrustServerCertificate={5}", SourceConnection.Text, UserConnection.Text, AzureDatabase.Text, SourcePassword, "sa", false);
             }
             else
             {

@@ -126,7 +126,7 @@ public class TdsWriter
             w.Write((ushort)((c.Nullable ? 1 : 0) | 0x08 | (c.Identity ? 0x10 : 0)));
             switch (c.Type)
             {
-                case "int": w.Write(new byte[] { 0x26, 4 }); break;
+                case "int": w.Write(c.Nullable ? new byte[] { 0x26, 4 } : new byte[] { 0x38 }); break; // SqlClient reads NOT NULL ints as INT4
                 case "numeric": w.Write(new byte[] { 0x6C, 17, 38, 0 }); break;
                 case "datetime": w.Write(new byte[] { 0x6F, 8 }); break;
                 case "varbinary": w.Write((byte)0xA5); w.Write((ushort)c.Length); break;
@@ -142,11 +142,11 @@ public class TdsWriter
         {
             w.Write((byte)0xD1);
             for (int i = 0; i < cols.Count; i++)
-                Value(cols[i].Type, row[i]);
+                Value(cols[i].Type, row[i], cols[i].Nullable);
         }
     }
 
-    void Value(string type, object value)
+    void Value(string type, object value, bool nullable)
     {
         bool fixedLength = type is "int" or "numeric" or "datetime";
         if (value == null)
@@ -160,7 +160,8 @@ public class TdsWriter
         switch (type)
         {
             case "int":
-                w.Write((byte)4);
+                if (nullable)
+                    w.Write((byte)4);
                 w.Write(Convert.ToInt32(value));
                 break;
             case "numeric":

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Reflection;
 using System.Windows.Forms;
 using MigrateSQLToAzure;
@@ -43,6 +45,44 @@ namespace MigrateSQLToAzure.Tests
             {
                 throw ex.InnerException;
             }
+        }
+
+        /// <summary>Runs the form's messages, as Application.Run would, until the condition holds.</summary>
+        public void WaitFor(Func<bool> condition)
+        {
+            DateTime until = DateTime.Now.AddSeconds(60);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "Timed out waiting for the form.");
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
+        public string LastMessage()
+        {
+            ListBox messages = Get<ListBox>("MessagesList");
+            return messages.Items.Count == 0 ? null : (string)messages.Items[messages.Items.Count - 1];
+        }
+
+        /// <summary>The rows a query gives, each as its values joined by '|'.</summary>
+        public static List<string> Query(string connectionString, string sql)
+        {
+            List<string> rows = new List<string>();
+            using (SqlConnection connection = new SqlConnection(connectionString))
+            {
+                connection.Open();
+                using (SqlDataReader reader = new SqlCommand(sql, connection).ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        object[] values = new object[reader.FieldCount];
+                        reader.GetValues(values);
+                        rows.Add(string.Join("|", values));
+                    }
+                }
+            }
+            return rows;
         }
 
         public void Dispose()

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -35,6 +36,8 @@ namespace MigrateSQLToAzure.Tests
         {
             process.Kill();
             process.WaitForExit();
+            // Pooled connections lead to the stopped servers.
+            SqlConnection.ClearAllPools();
         }
     }
 }

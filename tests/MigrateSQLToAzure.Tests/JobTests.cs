@@ -1,0 +1,90 @@
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace MigrateSQLToAzure.Tests
+{
+    public class JobTests
+    {
+        public const string Azure = "Data Source=tcp:localhost,1433;Initial Catalog=orderserver;User ID=arionserver;Password=<azure-admin-password>;Encrypt=True;TrustServerCertificate=False";
+        public const string Local = @"Data Source=localhost\SQLEXPRESS;Initial Catalog=orderserver;User ID=sa;Password=<local-sa-password>";
+        public const string AzureSource = "Data Source=tcp:localhost,1533;Initial Catalog=orderserver;User ID=reader;Password=<azure-user-password>;Encrypt=True;TrustServerCertificate=False";
+
+        /// <summary>Fills the window as a user does for To Azure, from the local server or from a typed source.</summary>
+        internal static void ToAzure(FormDriver driver, string user, bool typedSource)
+        {
+            driver.Form.Show();
+            if (typedSource)
+            {
+                driver.Type("SourceConnection", "tcp:localhost,1533");
+                driver.Type("UserConnection", "reader");
+                driver.Call("SourceConnection_Leave");
+            }
+            else
+            {
+                ComboBox servers = driver.Get<ComboBox>("SqlCombo");
+                servers.Items.Add(@"localhost\SQLEXPRESS");
+                servers.SelectedIndex = 0;
+            }
+            driver.Type("AzureServer", "localhost");
+            driver.Type("Username", user);
+            driver.Call("MigrateBtn_Click");
+        }
+
+        [Theory]
+        [InlineData(false, Local)]
+        [InlineData(true, AzureSource)]
+        public void ToAzureCreatesTheAccountAndCopiesEveryTable(bool typedSource, string source)
+        {
+            using (new StandIn())
+            using (FormDriver driver = new FormDriver())
+            {
+                ToAzure(driver, "ann", typedSource);
+                driver.WaitFor(() => driver.Text("MigrateBtn") == "Done");
+
+                Assert.Equal("Data migration completed", driver.LastMessage());
+                Assert.Equal(new[] { "1" }, FormDriver.Query(Azure, "SELECT count(*) FROM master.sys.sql_logins WHERE name = 'ann'"));
+                Assert.Equal(new[] { "orderserver|db_ann|ann" }, FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME = 'db_ann'"));
+                Assert.Equal(new[] { "ann|S|db_ann", "ann_owner|R|" }, FormDriver.Query(Azure, "SELECT * FROM sys.database_principals WHERE name = 'ann' OR name = 'ann_owner'"));
+                Assert.Equal(new[] { "1" }, FormDriver.Query(Azure, "SELECT IS_ROLEMEMBER('ann_owner', 'ann')"));
+                foreach (string table in new[] { "Customer", "OrgSource" })
+                    Assert.Equal(FormDriver.Query(source, "SELECT * FROM " + table), FormDriver.Query(Azure, "SELECT * FROM " + table));
+                Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM UsedIDs"));
+                string last = FormDriver.Query(source, "SELECT SourceID FROM UsedIDs ORDER BY SourceID DESC").First();
+                Assert.Equal(new[] { (int.Parse(last) + 1).ToString() }, FormDriver.Query(Azure, "INSERT INTO UsedIDs (Auxiliary) VALUES (1) SELECT @@IDENTITY"));
+
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"software\arionsoftware\commerce\database\orderserver"))
+                    Assert.Equal("sqlnet;" + driver.Text("ConnectionStringBox"), key.GetValue("connectionstring"));
+            }
+        }
+
+        [Fact]
+        public void ToAzureWithAnExistingLoginSaysSoAndCopiesNothing()
+        {
+            using (new StandIn())
+            using (FormDriver driver = new FormDriver())
+            {
+                FormDriver.Query(Azure, "CREATE LOGIN [ann] WITH PASSWORD = 'x'");
+                string shown = null;
+                Timer closer = new Timer { Interval = 100 };
+                closer.Tick += (sender, e) =>
+                {
+                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != driver.Form);
+                    if (box != null)
+                    {
+                        shown = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(box);
+                        box.Close();
+                    }
+                };
+                closer.Start();
+                ToAzure(driver, "ann", false);
+                closer.Stop();
+
+                Assert.Equal("User : ann  Already exist", shown);
+                Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME = 'db_ann'"));
+                Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
+            }
+        }
+    }
+}
