@@ -1147,8 +1147,9 @@ namespace MigrateSQLToAzure
 
 
 
-                // Unlike Transfer, nvarchar lengths are not halved here, so col.Length stays the
-                // octet length.
+                if (datatype == "nvarchar")
+                    col.Length = col.Length / 2;
+
                 if (datatype == "varchar")
                     datatype = "nvarchar";
 

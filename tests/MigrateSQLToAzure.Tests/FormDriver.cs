@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using MigrateSQLToAzure;
@@ -57,6 +58,32 @@ namespace MigrateSQLToAzure.Tests
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
             }
+        }
+
+        /// <summary>
+        /// Runs an action that opens dialogs; each message box is read and closed, and each input box
+        /// is given the input and accepted. Returns the texts of the message boxes.
+        /// </summary>
+        public List<string> Answering(string input, Action action)
+        {
+            List<string> shown = new List<string>();
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (sender, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form && f.Visible);
+                if (dialog == null)
+                    return;
+                FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (text != null)
+                    shown.Add((string)text.GetValue(dialog));
+                foreach (TextBox box in dialog.Controls.OfType<TextBox>())
+                    box.Text = input;
+                dialog.DialogResult = DialogResult.OK;
+            };
+            timer.Start();
+            action();
+            timer.Dispose();
+            return shown;
         }
 
         public string LastMessage()

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -66,24 +67,37 @@ namespace MigrateSQLToAzure.Tests
             using (FormDriver driver = new FormDriver())
             {
                 FormDriver.Query(Azure, "CREATE LOGIN [ann] WITH PASSWORD = 'x'");
-                string shown = null;
-                Timer closer = new Timer { Interval = 100 };
-                closer.Tick += (sender, e) =>
-                {
-                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != driver.Form);
-                    if (box != null)
-                    {
-                        shown = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(box);
-                        box.Close();
-                    }
-                };
-                closer.Start();
-                ToAzure(driver, "ann", false);
-                closer.Stop();
+                List<string> shown = driver.Answering(null, () => ToAzure(driver, "ann", false));
 
-                Assert.Equal("User : ann  Already exist", shown);
+                Assert.Equal(new[] { "User : ann  Already exist" }, shown);
                 Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME = 'db_ann'"));
                 Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
+            }
+        }
+    
+        [Fact]
+        public void ToLocalReplacesTheLocalTablesAndRebuildsOrgSource()
+        {
+            using (new StandIn())
+            using (FormDriver driver = new FormDriver())
+            {
+                FormDriver.Query(Local, "CREATE TABLE Extra (Id int)");
+                driver.Form.Show();
+                driver.Type("SourceConnection", "tcp:localhost,1533");
+                driver.Type("UserConnection", "reader");
+                driver.Call("SourceConnection_Leave");
+                driver.Answering(@"localhost\SQLEXPRESS", () => driver.Call("ToLocalBtn_Click"));
+                driver.WaitFor(() => driver.Text("MigrateBtn") == "Done");
+
+                Assert.Equal("Data migration completed", driver.LastMessage());
+                Assert.Equal(new[] { "orderserver|dbo|Customer|BASE TABLE", "orderserver|dbo|OrgSource|BASE TABLE", "orderserver|dbo|OrgSource1|BASE TABLE" },
+                    FormDriver.Query(Local, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
+                Assert.Equal(FormDriver.Query(AzureSource, "SELECT * FROM Customer"), FormDriver.Query(Local, "SELECT * FROM Customer"));
+                Assert.Equal(new[] { "nvarchar|50", "nvarchar|40" },
+                    FormDriver.Query(Local, "EXEC sys.sp_columns_managed NULL, NULL, 'Customer', NULL, 0").Select(row => string.Join("|", row.Split('|').Skip(6).Take(2))).Skip(1));
+                Assert.Equal(FormDriver.Query(AzureSource, "SELECT * FROM OrgSource"), FormDriver.Query(Local, "SELECT * FROM OrgSource1"));
+                Assert.Equal(new[] { "POS|1|Point of sale|PosFactory", "EDI|2|EDI import|", "WEB|3|Web shop|WebFactory" },
+                    FormDriver.Query(Local, "SELECT * FROM OrgSource ORDER BY IntOid"));
             }
         }
     }
