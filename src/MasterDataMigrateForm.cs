@@ -515,7 +515,6 @@ namespace MigrateSQLToAzure
             // 
             // DeleteBtn
             // 
-            this.DeleteBtn.Enabled = false;
             this.DeleteBtn.Location = new System.Drawing.Point(817, 430);
             this.DeleteBtn.Name = "DeleteBtn";
             this.DeleteBtn.Size = new System.Drawing.Size(75, 23);

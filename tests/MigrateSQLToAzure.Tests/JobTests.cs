@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -98,6 +99,35 @@ namespace MigrateSQLToAzure.Tests
                 Assert.Equal(FormDriver.Query(AzureSource, "SELECT * FROM OrgSource"), FormDriver.Query(Local, "SELECT * FROM OrgSource1"));
                 Assert.Equal(new[] { "POS|1|Point of sale|PosFactory", "EDI|2|EDI import|", "WEB|3|Web shop|WebFactory" },
                     FormDriver.Query(Local, "SELECT * FROM OrgSource ORDER BY IntOid"));
+            }
+        }
+    
+        [Fact]
+        public void DropUserDropsTheTablesAndTheAccountThatToAzureMade()
+        {
+            using (new StandIn())
+            {
+                using (FormDriver driver = new FormDriver())
+                {
+                    ToAzure(driver, "ann", false);
+                    driver.WaitFor(() => driver.Text("MigrateBtn") == "Done");
+                }
+                using (FormDriver driver = new FormDriver())
+                {
+                    driver.Form.Show();
+                    Assert.True(driver.Get<Button>("DeleteBtn").Enabled);
+                    driver.Type("AzureServer", "localhost");
+                    driver.Type("Username", "ann");
+                    driver.Call("DeleteBtn_Click");
+                    driver.WaitFor(() => driver.LastMessage() == "Drop data completed");
+                }
+
+                Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
+                Assert.Equal(new[] { "0" }, FormDriver.Query(Azure, "SELECT IS_ROLEMEMBER('ann_owner', 'ann')"));
+                Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM sys.database_principals WHERE name = 'ann' OR name = 'ann_owner'"));
+                Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME = 'db_ann'"));
+                SqlException refused = Assert.Throws<SqlException>(() => FormDriver.Query(Azure.Replace("arionserver", "ann").Replace("admin", "user"), "SELECT 1"));
+                Assert.Equal(18456, refused.Number);
             }
         }
     }
