@@ -221,7 +221,7 @@ public class TdsReader
             case 0x34: return (type, 2);
             case 0x38: return (type, 4);
             case 0x7F: return (type, 8);
-            case 0x26: case 0x68: case 0x6F: return (type, U8());
+            case 0x26: return (type, U8());
             case 0xA5: case 0xAD: return (type, U16());
             case 0xE7: case 0xA7: case 0xEF: case 0xAF:
                 int length = U16();
@@ -233,16 +233,12 @@ public class TdsReader
 
     public object Value((byte Type, int Length) info)
     {
-        int n = info.Type is 0x30 or 0x34 or 0x38 or 0x7F ? info.Length : 0;
-        if (info.Type is 0x26 or 0x68 or 0x6F)
-            n = U8();
-        if (n > 0 || info.Type is 0x26 or 0x68 or 0x6F)
+        if (info.Type is 0x30 or 0x34 or 0x38 or 0x7F or 0x26)
         {
+            int n = info.Type == 0x26 ? U8() : info.Length;
             if (n == 0)
                 return null;
             byte[] v = Bytes(n);
-            if (info.Type == 0x68)
-                return v[0] != 0;
             return n switch { 1 => v[0], 2 => BitConverter.ToInt16(v), 4 => BitConverter.ToInt32(v), _ => BitConverter.ToInt64(v) };
         }
         byte[] bytes;
@@ -464,7 +460,7 @@ public class TdsConnection
                 string proc = nameLength == 0xFFFF ? r.U16() == 10 ? "sp_executesql" : "?" : Encoding.Unicode.GetString(r.Bytes(nameLength * 2));
                 r.U16();
                 var values = new List<(string Name, object Value)>();
-                while (r.More && r.P < m.Length)
+                while (r.More)
                 {
                     string name = r.BVarChar();
                     r.U8();
