@@ -1072,7 +1072,7 @@ namespace MigrateSQLToAzure
 
             if ((!LocalServer))
             {
-                // Unlike Transfer, User ID here is argument 1, the text of UserConnection.
+                // As in Transfer, User ID here is argument 1, the text of UserConnection.
                 SourceConnectionString = string.Format("Data Source={0};Initial Catalog={2};User ID={1};Password={3};Connect Timeout=360;Encrypt=True;TrustServerCertificate={5}", 
                     SourceConnection.Text, UserConnection.Text, AzureDatabase.Text, SourcePassword, "sa", false);
             }
@@ -1190,9 +1190,14 @@ namespace MigrateSQLToAzure
                     SqlCommand cmd = target.CreateCommand();
                     cmd.CommandTimeout = 120;   //2 minute
                     
-                    // In this direction UsedIDs is neither created nor copied.
+                    // UsedIDs gets the seeded script built above, as in Transfer, and no rows
+                    // are copied into it.
                     if (tab.Name.ToLower() == "UsedIDs".ToLower())
+                    {
+                        cmd.CommandText = sql;
+                        cmd.ExecuteNonQuery();
                         continue;
+                    }
 
                     AddMessage("Create table : " + tab.Name);
                     cmd.CommandText = tab.CreateTableSQLScript;

@@ -83,6 +83,7 @@ namespace MigrateSQLToAzure.Tests
             using (FormDriver driver = new FormDriver())
             {
                 FormDriver.Query(Local, "CREATE TABLE Extra (Id int)");
+                string last = FormDriver.Query(AzureSource, "SELECT SourceID FROM UsedIDs ORDER BY SourceID DESC").First();
                 driver.Form.Show();
                 driver.Type("SourceConnection", "tcp:localhost,1533");
                 driver.Type("UserConnection", "reader");
@@ -91,7 +92,7 @@ namespace MigrateSQLToAzure.Tests
                 driver.WaitFor(() => driver.Text("MigrateBtn") == "Done");
 
                 Assert.Equal("Data migration completed", driver.LastMessage());
-                Assert.Equal(new[] { "orderserver|dbo|Customer|BASE TABLE", "orderserver|dbo|OrgSource|BASE TABLE", "orderserver|dbo|OrgSource1|BASE TABLE" },
+                Assert.Equal(new[] { "orderserver|dbo|Customer|BASE TABLE", "orderserver|dbo|OrgSource|BASE TABLE", "orderserver|dbo|OrgSource1|BASE TABLE", "orderserver|dbo|UsedIDs|BASE TABLE" },
                     FormDriver.Query(Local, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
                 Assert.Equal(FormDriver.Query(AzureSource, "SELECT * FROM Customer"), FormDriver.Query(Local, "SELECT * FROM Customer"));
                 Assert.Equal(new[] { "nvarchar|50", "nvarchar|40" },
@@ -99,6 +100,8 @@ namespace MigrateSQLToAzure.Tests
                 Assert.Equal(FormDriver.Query(AzureSource, "SELECT * FROM OrgSource"), FormDriver.Query(Local, "SELECT * FROM OrgSource1"));
                 Assert.Equal(new[] { "POS|1|Point of sale|PosFactory", "EDI|2|EDI import|", "WEB|3|Web shop|WebFactory" },
                     FormDriver.Query(Local, "SELECT * FROM OrgSource ORDER BY IntOid"));
+                Assert.Empty(FormDriver.Query(Local, "SELECT * FROM UsedIDs"));
+                Assert.Equal(new[] { (int.Parse(last) + 2).ToString() }, FormDriver.Query(Local, "INSERT INTO UsedIDs (Auxiliary) VALUES (1) SELECT @@IDENTITY"));
             }
         }
     
