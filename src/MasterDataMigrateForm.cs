@@ -575,9 +575,8 @@ namespace MigrateSQLToAzure
         {
             MigrateBtn.Enabled = false;
             DeleteBtn.Enabled = false;
-            // The close box is disabled during the copy. The only place shown that enables it
-            // again is WriteRegistryNewValues, which runs only when CreateRegistryValueCheck is
-            // checked.
+            // The close box is disabled during the copy. WriteRegistryValues enables it again when
+            // the copy ends, and the end of this method does when nothing is copied.
             ControlBox = false;
 
 
@@ -604,12 +603,15 @@ namespace MigrateSQLToAzure
                     // Transfer ends even if the form is closed.
                     Thread MyThread = new Thread(Transfer);
                     MyThread.Start();
-
+                    return;
                 }
 
 
             }
 
+            MigrateBtn.Enabled = true;
+            DeleteBtn.Enabled = true;
+            ControlBox = true;
         }
 
         /// <summary>
@@ -640,120 +642,124 @@ namespace MigrateSQLToAzure
                 int step = 0;
 
 
-                SqlConnection serverConnection = new SqlConnection(ServerConnectionString);
-                SqlConnection database = new SqlConnection(DatabaseConnectionString);
-
-
-                serverConnection.Open();
-                database.Open();
-
-                SqlCommand cmdnew = serverConnection.CreateCommand();
-
-                cmdnew.CommandText = "SELECT count(*) from master.sys.sql_logins where name = @name";
-                cmdnew.Parameters.AddWithValue("@name", acount);
-                int rows = (int)cmdnew.ExecuteScalar();
-
-                step = step + 1;
-                if (rows != 0)
+                // The using blocks close both connections also when the login exists or a
+                // statement throws.
+                using (SqlConnection serverConnection = new SqlConnection(ServerConnectionString))
+                using (SqlConnection database = new SqlConnection(DatabaseConnectionString))
                 {
 
-                    MessageBox.Show(string.Format("User : {0}  Already exist", acount));
-                    return false;
+
+                    serverConnection.Open();
+                    database.Open();
+
+                    SqlCommand cmdnew = serverConnection.CreateCommand();
+
+                    cmdnew.CommandText = "SELECT count(*) from master.sys.sql_logins where name = @name";
+                    cmdnew.Parameters.AddWithValue("@name", acount);
+                    int rows = (int)cmdnew.ExecuteScalar();
+
+                    step = step + 1;
+                    if (rows != 0)
+                    {
+
+                        MessageBox.Show(string.Format("User : {0}  Already exist", acount));
+                        return false;
+                    }
+
+
+                    {
+                        {
+                            // Identifiers cannot be passed as SQL parameters, so names are
+                            // bracket-quoted with QuoteName. The login check above and
+                            // sp_addrolemember below use parameters instead.
+                            string addlogin = string.Format("CREATE LOGIN {0} WITH PASSWORD = '<azure-user-password>'", QuoteName(acount));
+                            SqlCommand cmd = serverConnection.CreateCommand();
+
+                            cmd.CommandText = addlogin;
+                            cmd.ExecuteNonQuery();
+                        }
+
+
+                        {
+                            string addLSchema = string.Format("CREATE SCHEMA {0}", QuoteName("db_" + acount));
+                            SqlCommand cmd = database.CreateCommand();
+
+                            cmd.CommandText = addLSchema;
+                            cmd.ExecuteNonQuery();
+                        }
+
+
+                        {
+                            string addUser = string.Format("CREATE USER {0} FOR LOGIN {0}", QuoteName(acount));
+                            SqlCommand cmd = database.CreateCommand();
+
+                            cmd.CommandText = addUser;
+                            cmd.ExecuteNonQuery();
+                        }
+
+                        {
+                            string addUser = string.Format("ALTER USER {0} WITH DEFAULT_SCHEMA = {1}", QuoteName(acount), QuoteName("db_" + acount));
+                            SqlCommand cmd = database.CreateCommand();
+
+                            cmd.CommandText = addUser;
+                            cmd.ExecuteNonQuery();
+                        }
+
+
+                        {
+                            string addRole = string.Format("CREATE ROLE {1} AUTHORIZATION {0}", QuoteName(acount), QuoteName(acount + "_owner"));
+                            SqlCommand cmd = database.CreateCommand();
+
+                            cmd.CommandText = addRole;
+                            cmd.ExecuteNonQuery();
+
+
+                        }
+
+
+                        {
+                            string grantRole = string.Format("GRANT ALL  TO {0}", QuoteName(acount + "_owner"));
+                            SqlCommand cmd = database.CreateCommand();
+
+                            cmd.CommandText = grantRole;
+                            cmd.ExecuteNonQuery();
+
+
+                        }
+
+
+                        {
+                            string addRoleMember = "EXEC sp_addrolemember @role, @member";
+                            SqlCommand cmd = database.CreateCommand();
+
+                            cmd.CommandText = addRoleMember;
+                            cmd.Parameters.AddWithValue("@role", acount + "_owner");
+                            cmd.Parameters.AddWithValue("@member", acount);
+                            cmd.ExecuteNonQuery();
+
+
+                        }
+
+                        {
+                            string authorization = string.Format("ALTER AUTHORIZATION ON SCHEMA::{1} TO {0}", QuoteName(acount), QuoteName("db_" + acount));
+                            SqlCommand cmd = database.CreateCommand();
+
+                            cmd.CommandText = authorization;
+                            cmd.ExecuteNonQuery();
+
+
+                        }
+
+
+
+                    }
+
+
+                    serverConnection.Close();
+                    database.Close();
+
+                    return true;
                 }
-
-
-                {
-                    {
-                        // Identifiers cannot be passed as SQL parameters, so names are
-                        // bracket-quoted with QuoteName. The login check above and
-                        // sp_addrolemember below use parameters instead.
-                        string addlogin = string.Format("CREATE LOGIN {0} WITH PASSWORD = '<azure-user-password>'", QuoteName(acount));
-                        SqlCommand cmd = serverConnection.CreateCommand();
-
-                        cmd.CommandText = addlogin;
-                        cmd.ExecuteNonQuery();
-                    }
-
-
-                    {
-                        string addLSchema = string.Format("CREATE SCHEMA {0}", QuoteName("db_" + acount));
-                        SqlCommand cmd = database.CreateCommand();
-
-                        cmd.CommandText = addLSchema;
-                        cmd.ExecuteNonQuery();
-                    }
-
-
-                    {
-                        string addUser = string.Format("CREATE USER {0} FOR LOGIN {0}", QuoteName(acount));
-                        SqlCommand cmd = database.CreateCommand();
-
-                        cmd.CommandText = addUser;
-                        cmd.ExecuteNonQuery();
-                    }
-
-                    {
-                        string addUser = string.Format("ALTER USER {0} WITH DEFAULT_SCHEMA = {1}", QuoteName(acount), QuoteName("db_" + acount));
-                        SqlCommand cmd = database.CreateCommand();
-
-                        cmd.CommandText = addUser;
-                        cmd.ExecuteNonQuery();
-                    }
-
-
-                    {
-                        string addRole = string.Format("CREATE ROLE {1} AUTHORIZATION {0}", QuoteName(acount), QuoteName(acount + "_owner"));
-                        SqlCommand cmd = database.CreateCommand();
-
-                        cmd.CommandText = addRole;
-                        cmd.ExecuteNonQuery();
-
-
-                    }
-
-
-                    {
-                        string grantRole = string.Format("GRANT ALL  TO {0}", QuoteName(acount + "_owner"));
-                        SqlCommand cmd = database.CreateCommand();
-
-                        cmd.CommandText = grantRole;
-                        cmd.ExecuteNonQuery();
-
-
-                    }
-
-
-                    {
-                        string addRoleMember = "EXEC sp_addrolemember @role, @member";
-                        SqlCommand cmd = database.CreateCommand();
-
-                        cmd.CommandText = addRoleMember;
-                        cmd.Parameters.AddWithValue("@role", acount + "_owner");
-                        cmd.Parameters.AddWithValue("@member", acount);
-                        cmd.ExecuteNonQuery();
-
-
-                    }
-
-                    {
-                        string authorization = string.Format("ALTER AUTHORIZATION ON SCHEMA::{1} TO {0}", QuoteName(acount), QuoteName("db_" + acount));
-                        SqlCommand cmd = database.CreateCommand();
-
-                        cmd.CommandText = authorization;
-                        cmd.ExecuteNonQuery();
-
-
-                    }
-
-
-
-                }
-
-
-                serverConnection.Close();
-                database.Close();
-
-                return true;
 
             }
             catch (Exception ex)
@@ -786,183 +792,203 @@ namespace MigrateSQLToAzure
             }
 
             SqlConnection source = new SqlConnection(SourceConnectionString);
-
-            source.Open();
-
             SqlConnection target = new SqlConnection(ConnectionStringBox.Text);
-            target.Open();
 
-
-            SqlCommand cmdnew = source.CreateCommand();
-
-            // Inserting a row into the source UsedIDs table and reading @@IDENTITY gives the last
-            // identity issued there. The source must therefore have a UsedIDs table with an
-            // Auxiliary column, or this throws before any table is created. @@IDENTITY is
-            // numeric(38,0), so ExecuteScalar returns a decimal. That is why Convert.ChangeType is
-            // used instead of a direct int cast.
-            cmdnew.CommandText = "INSERT INTO UsedIDs (Auxiliary) VALUES (1) SELECT @@IDENTITY AS NewID";
-            int IdStart = (int)Convert.ChangeType(cmdnew.ExecuteScalar(), typeof(int));
-            // The target UsedIDs table is seeded one past the source. For example, @@IDENTITY 500
-            // gives IDENTITY(501,1), so new IDs on the target do not repeat source IDs.
-            IdStart = IdStart + 1;
-
-            string sql = string.Format("CREATE TABLE [UsedIDs](" +
-            "	[SourceID] [int] IDENTITY({0},1) NOT NULL," +
-                "[Auxiliary] [int] NULL" +
-                ")", IdStart);
-
-            DataTable dtTables = source.GetSchema("Tables");
-            DataTable dtColumns = source.GetSchema("Columns");
-            DataTable dtIndexes = source.GetSchema("IndexColumns");
-
-            string ConnectDatabase = this.AzureDatabase.Text;
-
-            DataBase ImportDatabase = new DataBase();
-
-            foreach (DataRow dr in dtColumns.Rows)
+            // A source or target that cannot be opened, or a statement outside the table loop
+            // that fails, ends the run in the catch below with its message, and the close box
+            // comes back. The connections are closed either way.
+            try
             {
+                source.Open();
 
-                string datatype = dr["DATA_TYPE"] as string;
-                if (datatype != null)
-                    datatype = datatype.ToLower();
-
-                string columnname = dr["COLUMN_NAME"] as string;
-                if (columnname != null)
-                    columnname = columnname.ToLower();
-
-                bool IsUnitName = columnname == "unitname";
-
-                Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
+                target.Open();
 
 
-                if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
+                SqlCommand cmdnew = source.CreateCommand();
+
+                // Inserting a row into the source UsedIDs table and reading @@IDENTITY gives the last
+                // identity issued there. The source must therefore have a UsedIDs table with an
+                // Auxiliary column, or this throws before any table is created. @@IDENTITY is
+                // numeric(38,0), so ExecuteScalar returns a decimal. That is why Convert.ChangeType is
+                // used instead of a direct int cast.
+                cmdnew.CommandText = "INSERT INTO UsedIDs (Auxiliary) VALUES (1) SELECT @@IDENTITY AS NewID";
+                int IdStart = (int)Convert.ChangeType(cmdnew.ExecuteScalar(), typeof(int));
+                // The target UsedIDs table is seeded one past the source. For example, @@IDENTITY 500
+                // gives IDENTITY(501,1), so new IDs on the target do not repeat source IDs.
+                IdStart = IdStart + 1;
+
+                string sql = string.Format("CREATE TABLE [UsedIDs](" +
+                "	[SourceID] [int] IDENTITY({0},1) NOT NULL," +
+                    "[Auxiliary] [int] NULL" +
+                    ")", IdStart);
+
+                DataTable dtTables = source.GetSchema("Tables");
+                DataTable dtColumns = source.GetSchema("Columns");
+                DataTable dtIndexes = source.GetSchema("IndexColumns");
+
+                string ConnectDatabase = this.AzureDatabase.Text;
+
+                DataBase ImportDatabase = new DataBase();
+
+                foreach (DataRow dr in dtColumns.Rows)
                 {
-                    col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
-                }
 
-                // CHARACTER_OCTET_LENGTH counts bytes and nvarchar stores 2 bytes per character,
-                // so halving gives the character count. For example, nvarchar(50) reports 100 and
-                // becomes 50. varchar reports one byte per character, so after it is renamed to
-                // nvarchar below it keeps the same character count.
-                if (datatype == "nvarchar")
-                    col.Length = col.Length / 2;
+                    string datatype = dr["DATA_TYPE"] as string;
+                    if (datatype != null)
+                        datatype = datatype.ToLower();
 
-                if (datatype == "varchar")
-                    datatype = "nvarchar";
+                    string columnname = dr["COLUMN_NAME"] as string;
+                    if (columnname != null)
+                        columnname = columnname.ToLower();
 
-                if (datatype == "text")
-                    datatype = "ntext";
+                    bool IsUnitName = columnname == "unitname";
 
-                col.DataType = datatype;
-
-            }
+                    Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
 
 
-
-
-
-            foreach (DataRow dr in dtIndexes.Rows)
-            {
-                if ((dr["KeyType"] is DBNull == false))
-                {
-                    // Only index rows with KeyType 56 are taken as primary key columns. Each such
-                    // column is flagged and added to the key named by INDEX_NAME.
-                    if (Convert.ToInt32(dr["KeyType"]) == 56)
+                    if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
                     {
-                        ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true).IsPromaryKey = true;
-                        ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetPrimaryKey(dr["INDEX_NAME"] as string, true).Columns.Add(ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true));
-                    }
-                }
-            }
-
-
-            foreach (Table tab in ImportDatabase.Tables)
-            {
-
-                try
-                {
-
-                    // database_firewall_rules is never created, copied or dropped by any of these
-                    // loops.
-                    if (tab.Name.ToLower() == "database_firewall_rules".ToLower())
-                        continue;
-
-                    SqlCommand cmd = target.CreateCommand();
-                    cmd.CommandTimeout = 120;   //2 minute
-                    // UsedIDs gets the seeded script built above instead of its generated script,
-                    // and no rows are copied into it.
-                    if (tab.Name.ToLower() == "UsedIDs".ToLower())                    
-                        cmd.CommandText = sql;
-                    else
-                        cmd.CommandText = tab.CreateTableSQLScript;
-
-                    if(tab.Name.ToLower() != "UsedIDs".ToLower())
-                        AddMessage("Create table : " + tab.Name);
-
-                    cmd.ExecuteNonQuery();
-
-                    if (tab.Name.ToLower() != "UsedIDs".ToLower())
-                    {
-                        AddMessage("Copy table : " + tab.Name);
-
-                        cmd = source.CreateCommand();
-                        cmd.CommandText = tab.RetrieveDataScript;
-
-                        SqlDataReader dr = cmd.ExecuteReader();
-                        // The whole table is loaded into memory before the bulk copy. Its row
-                        // count becomes the progress bar maximum.
-                        DataTable dt = new DataTable();
-                        dt.Load(dr);
-                        dr.Close();
-
-                        this.Invoke(new InitProgressBarHandler(InitProgressBar), new object[] { dt.Rows.Count, "Copy table : " + tab.Name });
-
-                        SqlBulkCopy bulkCopy = new SqlBulkCopy(target);
-
-                        bulkCopy.SqlRowsCopied += new SqlRowsCopiedEventHandler(SqlBulkCopy_SqlRowsCopied);
-                        bulkCopy.BulkCopyTimeout = 120;   //2 minute
-                        // SqlRowsCopied fires every 100 rows, while rows are sent in batches of
-                        // 2000. RowsCopied never exceeds the row count, so it stays within the
-                        // progress bar maximum.
-                        bulkCopy.NotifyAfter = 100;
-
-                        bulkCopy.BatchSize = 2000;
-
-                        bulkCopy.DestinationTableName = tab.Name;
-
-                        bulkCopy.WriteToServer(dt);
-
-                        bulkCopy.SqlRowsCopied -= new SqlRowsCopiedEventHandler(SqlBulkCopy_SqlRowsCopied);
-
-
+                        col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
                     }
 
+                    // CHARACTER_OCTET_LENGTH counts bytes and nvarchar stores 2 bytes per character,
+                    // so halving gives the character count. For example, nvarchar(50) reports 100 and
+                    // becomes 50. varchar reports one byte per character, so after it is renamed to
+                    // nvarchar below it keeps the same character count.
+                    if (datatype == "nvarchar")
+                        col.Length = col.Length / 2;
 
+                    if (datatype == "varchar")
+                        datatype = "nvarchar";
+
+                    if (datatype == "text")
+                        datatype = "ntext";
+
+                    col.DataType = datatype;
 
                 }
-                catch (Exception ex)
+
+
+
+
+
+                foreach (DataRow dr in dtIndexes.Rows)
+                {
+                    if ((dr["KeyType"] is DBNull == false))
+                    {
+                        // Only index rows with KeyType 56 are taken as primary key columns. Each such
+                        // column is flagged and added to the key named by INDEX_NAME.
+                        if (Convert.ToInt32(dr["KeyType"]) == 56)
+                        {
+                            ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true).IsPromaryKey = true;
+                            ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetPrimaryKey(dr["INDEX_NAME"] as string, true).Columns.Add(ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true));
+                        }
+                    }
+                }
+
+
+                // Counts the tables that failed, as in TransferFromTo, so the final message can say
+                // whether there were errors.
+                int Errors = 0;
+                foreach (Table tab in ImportDatabase.Tables)
                 {
 
-                    AddMessage("Error transfer table : " + tab.Name);
+                    try
+                    {
+
+                        // database_firewall_rules is never created, copied or dropped by any of these
+                        // loops.
+                        if (tab.Name.ToLower() == "database_firewall_rules".ToLower())
+                            continue;
+
+                        SqlCommand cmd = target.CreateCommand();
+                        cmd.CommandTimeout = 120;   //2 minute
+                        // UsedIDs gets the seeded script built above instead of its generated script,
+                        // and no rows are copied into it.
+                        if (tab.Name.ToLower() == "UsedIDs".ToLower())                    
+                            cmd.CommandText = sql;
+                        else
+                            cmd.CommandText = tab.CreateTableSQLScript;
+
+                        if(tab.Name.ToLower() != "UsedIDs".ToLower())
+                            AddMessage("Create table : " + tab.Name);
+
+                        cmd.ExecuteNonQuery();
+
+                        if (tab.Name.ToLower() != "UsedIDs".ToLower())
+                        {
+                            AddMessage("Copy table : " + tab.Name);
+
+                            cmd = source.CreateCommand();
+                            cmd.CommandText = tab.RetrieveDataScript;
+
+                            SqlDataReader dr = cmd.ExecuteReader();
+                            // The whole table is loaded into memory before the bulk copy. Its row
+                            // count becomes the progress bar maximum.
+                            DataTable dt = new DataTable();
+                            dt.Load(dr);
+                            dr.Close();
+
+                            this.Invoke(new InitProgressBarHandler(InitProgressBar), new object[] { dt.Rows.Count, "Copy table : " + tab.Name });
+
+                            SqlBulkCopy bulkCopy = new SqlBulkCopy(target);
+
+                            bulkCopy.SqlRowsCopied += new SqlRowsCopiedEventHandler(SqlBulkCopy_SqlRowsCopied);
+                            bulkCopy.BulkCopyTimeout = 120;   //2 minute
+                            // SqlRowsCopied fires every 100 rows, while rows are sent in batches of
+                            // 2000. RowsCopied never exceeds the row count, so it stays within the
+                            // progress bar maximum.
+                            bulkCopy.NotifyAfter = 100;
+
+                            bulkCopy.BatchSize = 2000;
+
+                            bulkCopy.DestinationTableName = tab.Name;
+
+                            bulkCopy.WriteToServer(dt);
+
+                            bulkCopy.SqlRowsCopied -= new SqlRowsCopiedEventHandler(SqlBulkCopy_SqlRowsCopied);
+
+
+                        }
+
+
+
+                    }
+                    catch (Exception ex)
+                    {
+
+                        AddMessage("Error transfer table : " + tab.Name + " : " + ex.Message);
+                        Errors++;
+                    }
+
+
+
                 }
 
 
 
-            }
 
-
-
-
-            AddMessage(("Data migration completed"));
+                if (Errors > 0)
+                    AddMessage(("Data migration completed with errors"));
+                else
+                    AddMessage(("Data migration completed"));
 
            
 
-            // The registry write and the button update touch controls, so they run on the UI
-            // thread.
-            this.Invoke(new WriteRegistryValuesHandle(WriteRegistryValues));
-
-            source.Close();
-            target.Close();
+                // The registry write and the button update touch controls, so they run on the UI
+                // thread.
+                this.Invoke(new WriteRegistryValuesHandle(WriteRegistryValues));
+            }
+            catch (Exception ex)
+            {
+                AddMessage("Error : " + ex.Message);
+                this.Invoke(new MethodInvoker(delegate { ControlBox = true; }));
+            }
+            finally
+            {
+                source.Close();
+                target.Close();
+            }
 
 
         }
@@ -985,76 +1011,82 @@ namespace MigrateSQLToAzure
 
 
             SqlConnection target = new SqlConnection(targetConnectionString);
-            target.Open();
+            try
+            {
+                target.Open();
 
             
 
-            DataTable dtTables = target.GetSchema("Tables");
-            DataTable dtColumns = target.GetSchema("Columns");
-            DataTable dtIndexes = target.GetSchema("IndexColumns");
+                DataTable dtTables = target.GetSchema("Tables");
+                DataTable dtColumns = target.GetSchema("Columns");
+                DataTable dtIndexes = target.GetSchema("IndexColumns");
 
-            string ConnectDatabase = this.AzureDatabase.Text;
+                string ConnectDatabase = this.AzureDatabase.Text;
 
-            DataBase ImportDatabase = new DataBase();
+                DataBase ImportDatabase = new DataBase();
 
-            foreach (DataRow dr in dtColumns.Rows)
-            {
+                foreach (DataRow dr in dtColumns.Rows)
+                {
 
-                string datatype = dr["DATA_TYPE"] as string;
-                if (datatype != null)
-                    datatype = datatype.ToLower();
+                    string datatype = dr["DATA_TYPE"] as string;
+                    if (datatype != null)
+                        datatype = datatype.ToLower();
 
                 
 
 
-                Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
+                    Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
 
 
-                if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
-                {
-                    col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
-                }
+                    if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
+                    {
+                        col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+                    }
 
                
 
-                if (datatype == "varchar")
-                    datatype = "nvarchar";
+                    if (datatype == "varchar")
+                        datatype = "nvarchar";
 
-                if (datatype == "text")
-                    datatype = "ntext";
+                    if (datatype == "text")
+                        datatype = "ntext";
 
-                col.DataType = datatype;
+                    col.DataType = datatype;
 
-            }
-
-
+                }
 
 
 
-            foreach (DataRow dr in dtIndexes.Rows)
-            {
-                if ((dr["KeyType"] is DBNull == false))
+
+
+                foreach (DataRow dr in dtIndexes.Rows)
                 {
-                    if (Convert.ToInt32(dr["KeyType"]) == 56)
+                    if ((dr["KeyType"] is DBNull == false))
                     {
-                        ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true).IsPromaryKey = true;
-                        ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetPrimaryKey(dr["INDEX_NAME"] as string, true).Columns.Add(ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true));
+                        if (Convert.ToInt32(dr["KeyType"]) == 56)
+                        {
+                            ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true).IsPromaryKey = true;
+                            ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetPrimaryKey(dr["INDEX_NAME"] as string, true).Columns.Add(ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true));
+                        }
                     }
                 }
+
+
+                foreach (Table tab in ImportDatabase.Tables)
+                {
+                    if (tab.Name.ToLower() == "database_firewall_rules".ToLower())
+                        continue;
+                    SqlCommand cmd = target.CreateCommand();
+                    cmd.CommandTimeout = 120;   //2 minute
+                    cmd.CommandText = string.Format("DROP TABLE {0}", QuoteName(tab.Name));
+                    AddMessage("Delete table : " + tab.Name);
+                    cmd.ExecuteNonQuery();
+                }
             }
-
-
-            foreach (Table tab in ImportDatabase.Tables)
+            finally
             {
-                if (tab.Name.ToLower() == "database_firewall_rules".ToLower())
-                    continue;
-                SqlCommand cmd = target.CreateCommand();
-                cmd.CommandTimeout = 120;   //2 minute
-                cmd.CommandText = string.Format("DROP TABLE {0}", QuoteName(tab.Name));
-                AddMessage("Delete table : " + tab.Name);
-                cmd.ExecuteNonQuery();
+                target.Close();
             }
-
         }
 
         /// <summary>
@@ -1088,11 +1120,26 @@ namespace MigrateSQLToAzure
 
             string target = ConnectionStringBox.Text;
 
-            DropTablesFrom(target);
+            // The source is opened before the local tables are dropped, so a source that cannot be
+            // reached leaves them in place. A failure ends the run here with its message, as in
+            // Transfer.
+            try
+            {
+                src.Open();
 
-            TransferFromTo(source, target);
+                DropTablesFrom(target);
 
-
+                TransferFromTo(source, target);
+            }
+            catch (Exception ex)
+            {
+                AddMessage("Error : " + ex.Message);
+                this.Invoke(new MethodInvoker(delegate { ControlBox = true; }));
+            }
+            finally
+            {
+                src.Close();
+            }
         }
 
         private void TransferFromTo(string sourceConnectionString, string targetConnectionString)
@@ -1103,211 +1150,216 @@ namespace MigrateSQLToAzure
 
 
             SqlConnection source = new SqlConnection(sourceConnectionString);
-
-            source.Open();
-
             SqlConnection target = new SqlConnection(targetConnectionString);
-            target.Open();
 
-
-            SqlCommand cmdnew = source.CreateCommand();
-
-            cmdnew.CommandText = "INSERT INTO UsedIDs (Auxiliary) VALUES (1) SELECT @@IDENTITY AS NewID";
-            int IdStart = (int)Convert.ChangeType(cmdnew.ExecuteScalar(), typeof(int));
-            IdStart = IdStart + 1;
-
-            string sql = string.Format("CREATE TABLE [UsedIDs](" +
-            "	[SourceID] [int] IDENTITY({0},1) NOT NULL," +
-                "[Auxiliary] [int] NULL" +
-                ")", IdStart);
-
-            DataTable dtTables = source.GetSchema("Tables");
-            DataTable dtColumns = source.GetSchema("Columns");
-            DataTable dtIndexes = source.GetSchema("IndexColumns");
-
-            string ConnectDatabase = this.AzureDatabase.Text;
-
-            DataBase ImportDatabase = new DataBase();
-
-            foreach (DataRow dr in dtColumns.Rows)
+            try
             {
+                source.Open();
 
-                string datatype = dr["DATA_TYPE"] as string;
-                if (datatype != null)
-                    datatype = datatype.ToLower();
-
-                Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
+                target.Open();
 
 
-                if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
+                SqlCommand cmdnew = source.CreateCommand();
+
+                cmdnew.CommandText = "INSERT INTO UsedIDs (Auxiliary) VALUES (1) SELECT @@IDENTITY AS NewID";
+                int IdStart = (int)Convert.ChangeType(cmdnew.ExecuteScalar(), typeof(int));
+                IdStart = IdStart + 1;
+
+                string sql = string.Format("CREATE TABLE [UsedIDs](" +
+                "	[SourceID] [int] IDENTITY({0},1) NOT NULL," +
+                    "[Auxiliary] [int] NULL" +
+                    ")", IdStart);
+
+                DataTable dtTables = source.GetSchema("Tables");
+                DataTable dtColumns = source.GetSchema("Columns");
+                DataTable dtIndexes = source.GetSchema("IndexColumns");
+
+                string ConnectDatabase = this.AzureDatabase.Text;
+
+                DataBase ImportDatabase = new DataBase();
+
+                foreach (DataRow dr in dtColumns.Rows)
                 {
-                    col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+
+                    string datatype = dr["DATA_TYPE"] as string;
+                    if (datatype != null)
+                        datatype = datatype.ToLower();
+
+                    Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
+
+
+                    if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
+                    {
+                        col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+                    }
+
+
+
+                    if (datatype == "nvarchar")
+                        col.Length = col.Length / 2;
+
+                    if (datatype == "varchar")
+                        datatype = "nvarchar";
+
+                    if (datatype == "text")
+                        datatype = "ntext";
+
+                    col.DataType = datatype;
+
                 }
 
 
 
-                if (datatype == "nvarchar")
-                    col.Length = col.Length / 2;
-
-                if (datatype == "varchar")
-                    datatype = "nvarchar";
-
-                if (datatype == "text")
-                    datatype = "ntext";
-
-                col.DataType = datatype;
-
-            }
 
 
-
-
-
-            foreach (DataRow dr in dtIndexes.Rows)
-            {
-                if ((dr["KeyType"] is DBNull == false))
+                foreach (DataRow dr in dtIndexes.Rows)
                 {
-                    if (Convert.ToInt32(dr["KeyType"]) == 56)
+                    if ((dr["KeyType"] is DBNull == false))
                     {
-                        ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true).IsPromaryKey = true;
-                        ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetPrimaryKey(dr["INDEX_NAME"] as string, true).Columns.Add(ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true));
+                        if (Convert.ToInt32(dr["KeyType"]) == 56)
+                        {
+                            ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true).IsPromaryKey = true;
+                            ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetPrimaryKey(dr["INDEX_NAME"] as string, true).Columns.Add(ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true));
+                        }
                     }
                 }
-            }
 
-            // Counts the tables that failed, so the final message can say whether there were
-            // errors.
-            int Errors = 0;
-            foreach (Table tab in ImportDatabase.Tables)
-            {
-
-                try
+                // Counts the tables that failed, so the final message can say whether there were
+                // errors.
+                int Errors = 0;
+                foreach (Table tab in ImportDatabase.Tables)
                 {
 
-                    if (tab.Name.ToLower() == "database_firewall_rules".ToLower())
-                        continue;
+                    try
+                    {
 
-                    SqlCommand cmd = target.CreateCommand();
-                    cmd.CommandTimeout = 120;   //2 minute
+                        if (tab.Name.ToLower() == "database_firewall_rules".ToLower())
+                            continue;
+
+                        SqlCommand cmd = target.CreateCommand();
+                        cmd.CommandTimeout = 120;   //2 minute
                     
-                    // UsedIDs gets the seeded script built above, as in Transfer, and no rows
-                    // are copied into it.
-                    if (tab.Name.ToLower() == "UsedIDs".ToLower())
-                    {
-                        cmd.CommandText = sql;
-                        cmd.ExecuteNonQuery();
-                        continue;
-                    }
+                        // UsedIDs gets the seeded script built above, as in Transfer, and no rows
+                        // are copied into it.
+                        if (tab.Name.ToLower() == "UsedIDs".ToLower())
+                        {
+                            cmd.CommandText = sql;
+                            cmd.ExecuteNonQuery();
+                            continue;
+                        }
 
-                    AddMessage("Create table : " + tab.Name);
-                    cmd.CommandText = tab.CreateTableSQLScript;
-                    cmd.ExecuteNonQuery();
+                        AddMessage("Create table : " + tab.Name);
+                        cmd.CommandText = tab.CreateTableSQLScript;
+                        cmd.ExecuteNonQuery();
                         
-                    AddMessage("Copy table : " + tab.Name);
+                        AddMessage("Copy table : " + tab.Name);
 
-                    cmd = source.CreateCommand();
-                    cmd.CommandText = tab.RetrieveDataScript;
+                        cmd = source.CreateCommand();
+                        cmd.CommandText = tab.RetrieveDataScript;
 
-                    SqlDataReader dr = cmd.ExecuteReader();
-                    DataTable dt = new DataTable();
-                    dt.Load(dr);
-                    dr.Close();
+                        SqlDataReader dr = cmd.ExecuteReader();
+                        DataTable dt = new DataTable();
+                        dt.Load(dr);
+                        dr.Close();
 
-                    this.Invoke(new InitProgressBarHandler(InitProgressBar), new object[] { dt.Rows.Count, "Copy table : " + tab.Name });
+                        this.Invoke(new InitProgressBarHandler(InitProgressBar), new object[] { dt.Rows.Count, "Copy table : " + tab.Name });
 
-                    SqlBulkCopy bulkCopy = new SqlBulkCopy(target);
+                        SqlBulkCopy bulkCopy = new SqlBulkCopy(target);
 
-                    bulkCopy.SqlRowsCopied += new SqlRowsCopiedEventHandler(SqlBulkCopy_SqlRowsCopied);
-                    bulkCopy.BulkCopyTimeout = 120;   //2 minute
-                    bulkCopy.NotifyAfter = 100;
+                        bulkCopy.SqlRowsCopied += new SqlRowsCopiedEventHandler(SqlBulkCopy_SqlRowsCopied);
+                        bulkCopy.BulkCopyTimeout = 120;   //2 minute
+                        bulkCopy.NotifyAfter = 100;
 
-                    bulkCopy.BatchSize = 2000;
+                        bulkCopy.BatchSize = 2000;
 
-                    bulkCopy.DestinationTableName = tab.Name;
+                        bulkCopy.DestinationTableName = tab.Name;
 
-                    bulkCopy.WriteToServer(dt);
+                        bulkCopy.WriteToServer(dt);
 
-                    bulkCopy.SqlRowsCopied -= new SqlRowsCopiedEventHandler(SqlBulkCopy_SqlRowsCopied);
+                        bulkCopy.SqlRowsCopied -= new SqlRowsCopiedEventHandler(SqlBulkCopy_SqlRowsCopied);
 
-                    if (tab.Name.ToLower() == "Orgsource".ToLower())
-                    {
-                        // After OrgSource is copied, the target table is rebuilt so that IntOid is
-                        // renumbered from 1 in the order of the old IntOid values. The old table
-                        // is renamed to OrgSource1 and kept. The IF EXISTS check at the start
-                        // removes an OrgSource1 left by an earlier run. The old constraint is
-                        // dropped before the rename because the new table reuses the name
-                        // ConstrOrgSources, and constraint names must be unique in a schema. The
-                        // inner TRY only covers that drop. The outer TRY swallows any later error
-                        // without a message, so a failure after sp_rename leaves only OrgSource1.
-                        string sql2 = @"
-                            IF EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = N'OrgSource1')
-                            BEGIN
-                                PRINT 'drop table OrgSource1'
-	                            drop table OrgSource1
-                            END
+                        if (tab.Name.ToLower() == "Orgsource".ToLower())
+                        {
+                            // After OrgSource is copied, the target table is rebuilt so that IntOid is
+                            // renumbered from 1 in the order of the old IntOid values. The old table
+                            // is renamed to OrgSource1 and kept. The IF EXISTS check at the start
+                            // removes an OrgSource1 left by an earlier run. The old constraint is
+                            // dropped before the rename because the new table reuses the name
+                            // ConstrOrgSources, and constraint names must be unique in a schema. The
+                            // inner TRY only covers that drop. The outer TRY swallows any later error
+                            // without a message, so a failure after sp_rename leaves only OrgSource1.
+                            string sql2 = @"
+                                IF EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = N'OrgSource1')
+                                BEGIN
+                                    PRINT 'drop table OrgSource1'
+    	                            drop table OrgSource1
+                                END
 
-                            BEGIN TRY  
+                                BEGIN TRY  
 
 
-                            BEGIN TRY  
-                            ALTER TABLE [OrgSource] DROP CONSTRAINT [ConstrOrgSources]
-                            PRINT 'CONSTRAINT droped'
-                             END TRY  
-                            BEGIN CATCH  
-                                 PRINT 'CATCH CONSTRAINT drop'
-                            END CATCH 
+                                BEGIN TRY  
+                                ALTER TABLE [OrgSource] DROP CONSTRAINT [ConstrOrgSources]
+                                PRINT 'CONSTRAINT droped'
+                                 END TRY  
+                                BEGIN CATCH  
+                                     PRINT 'CATCH CONSTRAINT drop'
+                                END CATCH 
 
-                            exec sp_rename 'OrgSource' , 'OrgSource1' ;
-                            PRINT 'RENAME  OrgSource TO OrgSource1'
+                                exec sp_rename 'OrgSource' , 'OrgSource1' ;
+                                PRINT 'RENAME  OrgSource TO OrgSource1'
 
-                            CREATE TABLE OrgSource(
-	                                                        [SourceID] [varchar](32) NOT NULL,
-	                                                        [IntOid] [int] IDENTITY(1,1) NOT NULL,
-	                                                        [SourceName] [varchar](255) NULL,
-	                                                        [FactoryClass] [varchar](32) NULL,
-                                                         CONSTRAINT [ConstrOrgSources] PRIMARY KEY CLUSTERED 
-                                                        (
-	                                                        [SourceID] ASC
-                                                        ));
+                                CREATE TABLE OrgSource(
+    	                                                        [SourceID] [varchar](32) NOT NULL,
+    	                                                        [IntOid] [int] IDENTITY(1,1) NOT NULL,
+    	                                                        [SourceName] [varchar](255) NULL,
+    	                                                        [FactoryClass] [varchar](32) NULL,
+                                                             CONSTRAINT [ConstrOrgSources] PRIMARY KEY CLUSTERED 
+                                                            (
+    	                                                        [SourceID] ASC
+                                                            ));
 					
-                            PRINT 'Table OrgSource Created' 	
+                                PRINT 'Table OrgSource Created' 	
 
-                            INSERT INTO OrgSource
-                                                     (SourceID, SourceName, FactoryClass)
-                            SELECT        SourceID, SourceName, FactoryClass
-                            FROM            OrgSource1
-                            ORDER BY IntOid ;
+                                INSERT INTO OrgSource
+                                                         (SourceID, SourceName, FactoryClass)
+                                SELECT        SourceID, SourceName, FactoryClass
+                                FROM            OrgSource1
+                                ORDER BY IntOid ;
 
-                            PRINT 'Copy Table OrgSource' 	
+                                PRINT 'Copy Table OrgSource' 	
      
-                            END TRY  
-                            BEGIN CATCH  
+                                END TRY  
+                                BEGIN CATCH  
      
-                            END CATCH ";
+                                END CATCH ";
 
-                        cmd = target.CreateCommand();
-                        cmd.CommandText = sql2;
-                        cmd.ExecuteNonQuery();
+                            cmd = target.CreateCommand();
+                            cmd.CommandText = sql2;
+                            cmd.ExecuteNonQuery();
+
+                        }
 
                     }
+                    catch (Exception ex)
+                    {
+                        AddMessage("Error transfer table : " + tab.Name + " : " + ex.Message);
+                        Errors++;
+                    }
+                }
 
-                }
-                catch (Exception ex)
-                {
-                    AddMessage("Error transfer table : " + tab.Name);
-                    Errors++;
-                }
+                if (Errors > 0)
+                    AddMessage(("Data migration completed with errors"));
+                else
+                    AddMessage(("Data migration completed"));
+
+                this.Invoke(new WriteRegistryValuesHandle(WriteRegistryValues));
             }
-
-            if (Errors > 0)
-                AddMessage(("Data migration completed with errors"));
-            else
-                AddMessage(("Data migration completed"));
-
-            this.Invoke(new WriteRegistryValuesHandle(WriteRegistryValues));
-
-            source.Close();
-            target.Close();
+            finally
+            {
+                source.Close();
+                target.Close();
+            }
 
 
         }
@@ -1378,6 +1430,7 @@ namespace MigrateSQLToAzure
             {
                 System.Windows.Forms.MessageBox.Show("Error writing registry = " + ex.Message);
             }
+            ControlBox = true;
         }
 
         /// <summary>
@@ -1893,125 +1946,139 @@ namespace MigrateSQLToAzure
         /// <summary>
         /// Reverses CreateAcount after dropping every table in the target. Membership is removed
         /// before the role is dropped, and the role and schema are dropped before the user, because
-        /// the user owns both. The login is dropped last, on the master connection. Nothing here
-        /// catches exceptions, so the first failing statement stops the remaining drops.
+        /// the user owns both. The login is dropped last, on the master connection. The catch
+        /// shows the message of the first statement that fails, which stops the remaining drops.
         /// </summary>
         private void DropTables()
         {
             SqlConnection target = new SqlConnection(ConnectionStringBox.Text);
-            target.Open();
-
-            DataTable dtTables = target.GetSchema("Tables");
-            DataTable dtColumns = target.GetSchema("Columns");
-            DataTable dtIndexes = target.GetSchema("IndexColumns");
-
-            string ConnectDatabase = this.AzureDatabase.Text;
-
-            DataBase ImportDatabase = new DataBase();
-
-            foreach (DataRow dr in dtColumns.Rows)
+            SqlConnection database = null;
+            SqlConnection serverConnection = null;
+            try
             {
+                target.Open();
 
-                string datatype = dr["DATA_TYPE"] as string;
+                DataTable dtTables = target.GetSchema("Tables");
+                DataTable dtColumns = target.GetSchema("Columns");
+                DataTable dtIndexes = target.GetSchema("IndexColumns");
 
-                if (datatype != null) datatype = datatype.ToLower();
+                string ConnectDatabase = this.AzureDatabase.Text;
 
+                DataBase ImportDatabase = new DataBase();
 
-
-                Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
-
-
-                if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
+                foreach (DataRow dr in dtColumns.Rows)
                 {
-                    col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+
+                    string datatype = dr["DATA_TYPE"] as string;
+
+                    if (datatype != null) datatype = datatype.ToLower();
+
+
+
+                    Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
+
+
+                    if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
+                    {
+                        col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+                    }
+
+                    if (datatype == "varchar")
+                        datatype = "nvarchar";
+
+                    if (datatype == "text")
+                        datatype = "ntext";
+
+                    col.DataType = datatype;
+
                 }
 
-                if (datatype == "varchar")
-                    datatype = "nvarchar";
-
-                if (datatype == "text")
-                    datatype = "ntext";
-
-                col.DataType = datatype;
-
-            }
 
 
 
 
-
-            foreach (DataRow dr in dtIndexes.Rows)
-            {
-                if ((dr["KeyType"] is DBNull == false))
+                foreach (DataRow dr in dtIndexes.Rows)
                 {
-                    if (Convert.ToInt32(dr["KeyType"]) == 56)
+                    if ((dr["KeyType"] is DBNull == false))
                     {
-                        ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true).IsPromaryKey = true;
-                        ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetPrimaryKey(dr["INDEX_NAME"] as string, true).Columns.Add(ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true));
+                        if (Convert.ToInt32(dr["KeyType"]) == 56)
+                        {
+                            ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true).IsPromaryKey = true;
+                            ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetPrimaryKey(dr["INDEX_NAME"] as string, true).Columns.Add(ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true));
+                        }
                     }
                 }
-            }
 
 
-            foreach (Table tab in ImportDatabase.Tables)
-            {
-                if (tab.Name.ToLower() == "database_firewall_rules".ToLower())
-                    continue;
-
-                SqlCommand cmd = target.CreateCommand();
-                cmd.CommandTimeout = 120;   //2 minute
-                cmd.CommandText = string.Format("DROP TABLE {0}", QuoteName(tab.Name));
-                AddMessage("Delete table : " + tab.Name);
-                cmd.ExecuteNonQuery();
-
-
-            }
-
-            string acount = Username.Text;
-            string Server = AzureServer.Text;
-            string UserName = MasteUsername.Text;
-            string ConnectDatabase2 = AzureDatabase.Text;
-
-            string ServerConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog=master;User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName);
-            string DatabaseConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog={2};User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName, ConnectDatabase2);
-
-            SqlConnection database = new SqlConnection(DatabaseConnectionString);
-            database.Open();
-            SqlCommand cmd2 = database.CreateCommand();
-            {
+                foreach (Table tab in ImportDatabase.Tables)
                 {
-                    cmd2.CommandText = "exec sp_droprolemember @role, @member";
-                    cmd2.Parameters.AddWithValue("@role", Username.Text + "_owner");
-                    cmd2.Parameters.AddWithValue("@member", Username.Text);
-                    cmd2.ExecuteNonQuery();
-                    // cmd2 is reused for the statements that follow, which take no parameters.
-                    cmd2.Parameters.Clear();
+                    if (tab.Name.ToLower() == "database_firewall_rules".ToLower())
+                        continue;
 
-                    cmd2.CommandText = string.Format("DROP role {0}", QuoteName(Username.Text + "_owner"));
-                    cmd2.ExecuteNonQuery();
+                    SqlCommand cmd = target.CreateCommand();
+                    cmd.CommandTimeout = 120;   //2 minute
+                    cmd.CommandText = string.Format("DROP TABLE {0}", QuoteName(tab.Name));
+                    AddMessage("Delete table : " + tab.Name);
+                    cmd.ExecuteNonQuery();
 
 
-                    cmd2.CommandText = string.Format("DROP SCHEMA {0}", QuoteName("db_" + Username.Text));
-                    cmd2.ExecuteNonQuery();
-
-                    cmd2.CommandText = string.Format("DROP user {0}", QuoteName(Username.Text));
-                    cmd2.ExecuteNonQuery();
                 }
+
+                string acount = Username.Text;
+                string Server = AzureServer.Text;
+                string UserName = MasteUsername.Text;
+                string ConnectDatabase2 = AzureDatabase.Text;
+
+                string ServerConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog=master;User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName);
+                string DatabaseConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog={2};User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName, ConnectDatabase2);
+
+                database = new SqlConnection(DatabaseConnectionString);
+                database.Open();
+                SqlCommand cmd2 = database.CreateCommand();
+                {
+                    {
+                        cmd2.CommandText = "exec sp_droprolemember @role, @member";
+                        cmd2.Parameters.AddWithValue("@role", Username.Text + "_owner");
+                        cmd2.Parameters.AddWithValue("@member", Username.Text);
+                        cmd2.ExecuteNonQuery();
+                        // cmd2 is reused for the statements that follow, which take no parameters.
+                        cmd2.Parameters.Clear();
+
+                        cmd2.CommandText = string.Format("DROP role {0}", QuoteName(Username.Text + "_owner"));
+                        cmd2.ExecuteNonQuery();
+
+
+                        cmd2.CommandText = string.Format("DROP SCHEMA {0}", QuoteName("db_" + Username.Text));
+                        cmd2.ExecuteNonQuery();
+
+                        cmd2.CommandText = string.Format("DROP user {0}", QuoteName(Username.Text));
+                        cmd2.ExecuteNonQuery();
+                    }
+                }
+
+                serverConnection = new SqlConnection(ServerConnectionString);
+                serverConnection.Open();
+                SqlCommand cmd3 = serverConnection.CreateCommand();
+                cmd3.CommandText = string.Format("DROP Login {0}", QuoteName(Username.Text));
+                cmd3.ExecuteNonQuery();
+
+                target.Close();
+                serverConnection.Close();
+                database.Close();
+
+
+                AddMessage("Drop data completed");
             }
-
-            SqlConnection serverConnection = new SqlConnection(ServerConnectionString);
-            serverConnection.Open();
-            SqlCommand cmd3 = serverConnection.CreateCommand();
-            cmd3.CommandText = string.Format("DROP Login {0}", QuoteName(Username.Text));
-            cmd3.ExecuteNonQuery();
-
-            target.Close();
-            serverConnection.Close();
-            database.Close();
-
-
-            AddMessage("Drop data completed");
-
+            catch (Exception ex)
+            {
+                AddMessage("Error : " + ex.Message);
+            }
+            finally
+            {
+                target.Close();
+                if (database != null) database.Close();
+                if (serverConnection != null) serverConnection.Close();
+            }
         }
 
         /// <summary>
@@ -2069,9 +2136,13 @@ namespace MigrateSQLToAzure
 
                 Thread MyThread = new Thread(TransferToLocal);
                 MyThread.Start();
-
+                return;
             }
 
+            MigrateBtn.Enabled = true;
+            DeleteBtn.Enabled = true;
+            ToLocalBtn.Enabled = true;
+            ControlBox = true;
         }
     }
 }

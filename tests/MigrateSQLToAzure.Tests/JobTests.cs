@@ -73,6 +73,53 @@ namespace MigrateSQLToAzure.Tests
                 Assert.Equal(new[] { "User : ann  Already exist" }, shown);
                 Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME = 'db_ann'"));
                 Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
+                Assert.True(driver.Get<Button>("MigrateBtn").Enabled);
+                Assert.True(driver.Get<Button>("DeleteBtn").Enabled);
+                Assert.True(driver.Form.ControlBox);
+            }
+        }
+
+        [Fact]
+        public void ToAzureGivesTheWindowBackWhenItCopiesNothingOrWritesNoRegistry()
+        {
+            using (new StandIn())
+            using (FormDriver driver = new FormDriver())
+            {
+                driver.Get<CheckBox>("UpdateConnectionStringOnly").Checked = true;
+                ToAzure(driver, "ann", false);
+                Assert.True(driver.Get<Button>("MigrateBtn").Enabled);
+                Assert.True(driver.Form.ControlBox);
+                Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM master.sys.sql_logins WHERE name = 'ann'"));
+
+                driver.Get<CheckBox>("UpdateConnectionStringOnly").Checked = false;
+                driver.Get<CheckBox>("CreateRegistryValueCheck").Checked = false;
+                driver.Call("MigrateBtn_Click");
+                driver.WaitFor(() => driver.Form.ControlBox);
+                Assert.Equal("Data migration completed", driver.LastMessage());
+            }
+        }
+
+        [Theory]
+        [InlineData("MigrateBtn_Click")]
+        [InlineData("ToLocalBtn_Click")]
+        public void ARunFromASourceThatCannotBeOpenedSaysWhyAndKeepsTheLocalTables(string button)
+        {
+            using (new StandIn())
+            using (FormDriver driver = new FormDriver())
+            {
+                List<string> tables = FormDriver.Query(Local, "SELECT * FROM INFORMATION_SCHEMA.TABLES");
+                driver.Form.Show();
+                driver.Type("SourceConnection", "tcp:localhost,1533");
+                driver.Type("UserConnection", "nobody");
+                driver.Call("SourceConnection_Leave");
+                driver.Type("AzureServer", "localhost");
+                driver.Type("Username", "ann");
+                driver.Answering(@"localhost\SQLEXPRESS", () => driver.Call(button));
+                driver.WaitFor(() => driver.Form.ControlBox);
+
+                Assert.StartsWith("Error : Login failed for user 'nobody'.", driver.LastMessage());
+                Assert.Equal(tables, FormDriver.Query(Local, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
+                Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
             }
         }
     
@@ -123,6 +170,15 @@ namespace MigrateSQLToAzure.Tests
                     driver.Type("Username", "ann");
                     driver.Call("DeleteBtn_Click");
                     driver.WaitFor(() => driver.LastMessage() == "Drop data completed");
+                }
+                using (FormDriver driver = new FormDriver())
+                {
+                    driver.Form.Show();
+                    driver.Type("AzureServer", "localhost");
+                    driver.Type("Username", "ann");
+                    driver.Call("DeleteBtn_Click");
+                    driver.WaitFor(() => driver.LastMessage() != null);
+                    Assert.StartsWith("Error : The role 'ann_owner' does not exist in the current database.", driver.LastMessage());
                 }
 
                 Assert.Empty(FormDriver.Query(Azure, "SELECT * FROM INFORMATION_SCHEMA.TABLES"));
