@@ -1121,11 +1121,12 @@ namespace MigrateSQLToAzure
             string target = ConnectionStringBox.Text;
 
             // The source is opened before the local tables are dropped, so a source that cannot be
-            // reached leaves them in place. A failure ends the run here with its message, as in
-            // Transfer.
+            // reached leaves them in place. It is closed again at once, and TransferFromTo takes the
+            // pooled connection. A failure ends the run here with its message, as in Transfer.
             try
             {
                 src.Open();
+                src.Close();
 
                 DropTablesFrom(target);
 
@@ -1135,10 +1136,6 @@ namespace MigrateSQLToAzure
             {
                 AddMessage("Error : " + ex.Message);
                 this.Invoke(new MethodInvoker(delegate { ControlBox = true; }));
-            }
-            finally
-            {
-                src.Close();
             }
         }
 
