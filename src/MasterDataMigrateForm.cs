@@ -639,8 +639,6 @@ namespace MigrateSQLToAzure
                 string ServerConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog=master;User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName);
                 string DatabaseConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog={2};User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName, ConnectDatabase);
 
-                int step = 0;
-
 
                 // The using blocks close both connections also when the login exists or a
                 // statement throws.
@@ -658,7 +656,6 @@ namespace MigrateSQLToAzure
                     cmdnew.Parameters.AddWithValue("@name", acount);
                     int rows = (int)cmdnew.ExecuteScalar();
 
-                    step = step + 1;
                     if (rows != 0)
                     {
 
@@ -826,7 +823,6 @@ namespace MigrateSQLToAzure
                 DataTable dtColumns = source.GetSchema("Columns");
                 DataTable dtIndexes = source.GetSchema("IndexColumns");
 
-                string ConnectDatabase = this.AzureDatabase.Text;
 
                 DataBase ImportDatabase = new DataBase();
 
@@ -836,12 +832,6 @@ namespace MigrateSQLToAzure
                     string datatype = dr["DATA_TYPE"] as string;
                     if (datatype != null)
                         datatype = datatype.ToLower();
-
-                    string columnname = dr["COLUMN_NAME"] as string;
-                    if (columnname != null)
-                        columnname = columnname.ToLower();
-
-                    bool IsUnitName = columnname == "unitname";
 
                     Column col = ImportDatabase.GetTable(dr["TABLE_NAME"] as string, true).GetColumn(dr["COLUMN_NAME"] as string, true);
 
@@ -1021,7 +1011,6 @@ namespace MigrateSQLToAzure
                 DataTable dtColumns = target.GetSchema("Columns");
                 DataTable dtIndexes = target.GetSchema("IndexColumns");
 
-                string ConnectDatabase = this.AzureDatabase.Text;
 
                 DataBase ImportDatabase = new DataBase();
 
@@ -1114,9 +1103,8 @@ namespace MigrateSQLToAzure
                     SourceConnection.Text, UserConnection.Text, AzureDatabase.Text, SourcePassword, "sa", true);
             }
 
-            string source = SourceConnectionString;
 
-            SqlConnection src = new SqlConnection(source);
+            SqlConnection src = new SqlConnection(SourceConnectionString);
 
             string target = ConnectionStringBox.Text;
 
@@ -1130,7 +1118,7 @@ namespace MigrateSQLToAzure
 
                 DropTablesFrom(target);
 
-                TransferFromTo(source, target);
+                TransferFromTo(SourceConnectionString, target);
             }
             catch (Exception ex)
             {
@@ -1171,7 +1159,6 @@ namespace MigrateSQLToAzure
                 DataTable dtColumns = source.GetSchema("Columns");
                 DataTable dtIndexes = source.GetSchema("IndexColumns");
 
-                string ConnectDatabase = this.AzureDatabase.Text;
 
                 DataBase ImportDatabase = new DataBase();
 
@@ -1830,7 +1817,6 @@ namespace MigrateSQLToAzure
 
         private void ConnectionStringBox_Leave(object sender, EventArgs e)
         {
-            int index;
             int end;
             int len;
             string rets;
@@ -1959,7 +1945,6 @@ namespace MigrateSQLToAzure
                 DataTable dtColumns = target.GetSchema("Columns");
                 DataTable dtIndexes = target.GetSchema("IndexColumns");
 
-                string ConnectDatabase = this.AzureDatabase.Text;
 
                 DataBase ImportDatabase = new DataBase();
 
@@ -2021,7 +2006,6 @@ namespace MigrateSQLToAzure
 
                 }
 
-                string acount = Username.Text;
                 string Server = AzureServer.Text;
                 string UserName = MasteUsername.Text;
                 string ConnectDatabase2 = AzureDatabase.Text;
