@@ -1272,7 +1272,7 @@ namespace MigrateSQLToAzure
                             // ConstrOrgSources, and constraint names must be unique in a schema. The
                             // inner TRY only covers that drop. The outer TRY swallows any later error
                             // without a message, so a failure after sp_rename leaves only OrgSource1.
-                            string sql2 = @"
+                            string renumberOrgSource = @"
                                 IF EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = N'OrgSource1')
                                 BEGIN
                                     PRINT 'drop table OrgSource1'
@@ -1319,7 +1319,7 @@ namespace MigrateSQLToAzure
                                 END CATCH ";
 
                             cmd = target.CreateCommand();
-                            cmd.CommandText = sql2;
+                            cmd.CommandText = renumberOrgSource;
                             cmd.ExecuteNonQuery();
 
                         }
@@ -1825,78 +1825,78 @@ namespace MigrateSQLToAzure
             // gives index 0, end 10 and length 7, so Substring(7, 3) is "abc". Only the first
             // match of each key is used, and a value without a trailing ';' runs to the end of the
             // text. Only "Server=" updates AzureServer, so a "Data Source=" key is ignored.
-            int index1 = this.ConnectionStringBox.Text.ToLower().IndexOf("server=");
-            if (index1 != -1)
+            int serverIndex = this.ConnectionStringBox.Text.ToLower().IndexOf("server=");
+            if (serverIndex != -1)
             {
-                end = this.ConnectionStringBox.Text.IndexOf(";", index1);
+                end = this.ConnectionStringBox.Text.IndexOf(";", serverIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
                 len = ("server=").Length;
-                rets = this.ConnectionStringBox.Text.Substring(index1 + len, end - len - index1);
+                rets = this.ConnectionStringBox.Text.Substring(serverIndex + len, end - len - serverIndex);
                 AzureServer.Text = rets;
             }
-            int index2 = this.ConnectionStringBox.Text.ToLower().IndexOf("password=");
-            if (index2 != -1)
+            int passwordIndex = this.ConnectionStringBox.Text.ToLower().IndexOf("password=");
+            if (passwordIndex != -1)
             {
-                end = this.ConnectionStringBox.Text.IndexOf(";", index2);
+                end = this.ConnectionStringBox.Text.IndexOf(";", passwordIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
                 len = ("password=").Length;
-                string password = this.ConnectionStringBox.Text.Substring(index2 + len, end - len - index2);
+                string password = this.ConnectionStringBox.Text.Substring(passwordIndex + len, end - len - passwordIndex);
                 Password.Text = "";
             }
-            int index3 = this.ConnectionStringBox.Text.ToLower().IndexOf("database=");
-            if (index3 != -1)
+            int databaseIndex = this.ConnectionStringBox.Text.ToLower().IndexOf("database=");
+            if (databaseIndex != -1)
             {
-                end = this.ConnectionStringBox.Text.IndexOf(";", index3);
+                end = this.ConnectionStringBox.Text.IndexOf(";", databaseIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
                 len = ("database=").Length;
-                string db = this.ConnectionStringBox.Text.Substring(index3 + len, end - len - index3);
+                string db = this.ConnectionStringBox.Text.Substring(databaseIndex + len, end - len - databaseIndex);
                 AzureDatabase.Text = db;
             }
 
-            int index4 = this.ConnectionStringBox.Text.ToLower().IndexOf("user id=");
-            if (index4 != -1)
+            int userIdIndex = this.ConnectionStringBox.Text.ToLower().IndexOf("user id=");
+            if (userIdIndex != -1)
             {
-                end = this.ConnectionStringBox.Text.IndexOf(";", index4);
+                end = this.ConnectionStringBox.Text.IndexOf(";", userIdIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
                 len = ("user id=").Length;
-                string uid = this.ConnectionStringBox.Text.Substring(index4 + len, end - len - index4);
+                string uid = this.ConnectionStringBox.Text.Substring(userIdIndex + len, end - len - userIdIndex);
                 Username.Text = uid;
             }
 
 
             // bool.TryParse accepts only True or False, in any case. Any other value, such as
             // "yes", sets the box to unchecked.
-            int index5 = this.ConnectionStringBox.Text.ToLower().IndexOf("encrypt=");
-            if (index5 != -1)
+            int encryptIndex = this.ConnectionStringBox.Text.ToLower().IndexOf("encrypt=");
+            if (encryptIndex != -1)
             {
-                end = this.ConnectionStringBox.Text.IndexOf(";", index5);
+                end = this.ConnectionStringBox.Text.IndexOf(";", encryptIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
                 len = ("encrypt=").Length;
                 bool encrypt;
-                bool.TryParse(this.ConnectionStringBox.Text.Substring(index5 + len, end - len - index5), out encrypt);
+                bool.TryParse(this.ConnectionStringBox.Text.Substring(encryptIndex + len, end - len - encryptIndex), out encrypt);
                 Encrypted.Checked = encrypt;
             }
 
             // This also matches "TrustServerCertificate=".
-            int index6 = this.ConnectionStringBox.Text.ToLower().IndexOf("certificate=");
-            if (index6 != -1)
+            int certificateIndex = this.ConnectionStringBox.Text.ToLower().IndexOf("certificate=");
+            if (certificateIndex != -1)
             {
-                end = this.ConnectionStringBox.Text.IndexOf(";", index6);
+                end = this.ConnectionStringBox.Text.IndexOf(";", certificateIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
                 len = ("certificate=").Length;
                 bool certificate;
-                bool.TryParse(this.ConnectionStringBox.Text.Substring(index6 + len, end - len - index6), out certificate);
+                bool.TryParse(this.ConnectionStringBox.Text.Substring(certificateIndex + len, end - len - certificateIndex), out certificate);
                 CertificateCheck.Checked = certificate;
             }
 
             // This also matches "Connect Timeout=".
-            int index7 = this.ConnectionStringBox.Text.ToLower().IndexOf("timeout=");
-            if (index7 != -1)
+            int timeoutIndex = this.ConnectionStringBox.Text.ToLower().IndexOf("timeout=");
+            if (timeoutIndex != -1)
             {
-                end = this.ConnectionStringBox.Text.IndexOf(";", index7);
+                end = this.ConnectionStringBox.Text.IndexOf(";", timeoutIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
                 len = ("timeout=").Length;
-                string timeout = this.ConnectionStringBox.Text.Substring(index7 + len, end - len - index7);
+                string timeout = this.ConnectionStringBox.Text.Substring(timeoutIndex + len, end - len - timeoutIndex);
                 TimeOutBox.Text = timeout;
             }
 
@@ -2008,40 +2008,41 @@ namespace MigrateSQLToAzure
 
                 string Server = AzureServer.Text;
                 string UserName = MasteUsername.Text;
-                string ConnectDatabase2 = AzureDatabase.Text;
+                string ConnectDatabase = AzureDatabase.Text;
 
                 string ServerConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog=master;User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName);
-                string DatabaseConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog={2};User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName, ConnectDatabase2);
+                string DatabaseConnectionString = string.Format("Data Source=tcp:{0},1433;Initial Catalog={2};User ID={1};Password=<azure-admin-password>;Connect Timeout=30;Encrypt=True;TrustServerCertificate=False", Server, UserName, ConnectDatabase);
 
                 database = new SqlConnection(DatabaseConnectionString);
                 database.Open();
-                SqlCommand cmd2 = database.CreateCommand();
+                SqlCommand databaseCommand = database.CreateCommand();
                 {
                     {
-                        cmd2.CommandText = "exec sp_droprolemember @role, @member";
-                        cmd2.Parameters.AddWithValue("@role", Username.Text + "_owner");
-                        cmd2.Parameters.AddWithValue("@member", Username.Text);
-                        cmd2.ExecuteNonQuery();
-                        // cmd2 is reused for the statements that follow, which take no parameters.
-                        cmd2.Parameters.Clear();
+                        databaseCommand.CommandText = "exec sp_droprolemember @role, @member";
+                        databaseCommand.Parameters.AddWithValue("@role", Username.Text + "_owner");
+                        databaseCommand.Parameters.AddWithValue("@member", Username.Text);
+                        databaseCommand.ExecuteNonQuery();
+                        // databaseCommand is reused for the statements that follow, which take no
+                        // parameters.
+                        databaseCommand.Parameters.Clear();
 
-                        cmd2.CommandText = string.Format("DROP role {0}", QuoteName(Username.Text + "_owner"));
-                        cmd2.ExecuteNonQuery();
+                        databaseCommand.CommandText = string.Format("DROP role {0}", QuoteName(Username.Text + "_owner"));
+                        databaseCommand.ExecuteNonQuery();
 
 
-                        cmd2.CommandText = string.Format("DROP SCHEMA {0}", QuoteName("db_" + Username.Text));
-                        cmd2.ExecuteNonQuery();
+                        databaseCommand.CommandText = string.Format("DROP SCHEMA {0}", QuoteName("db_" + Username.Text));
+                        databaseCommand.ExecuteNonQuery();
 
-                        cmd2.CommandText = string.Format("DROP user {0}", QuoteName(Username.Text));
-                        cmd2.ExecuteNonQuery();
+                        databaseCommand.CommandText = string.Format("DROP user {0}", QuoteName(Username.Text));
+                        databaseCommand.ExecuteNonQuery();
                     }
                 }
 
                 serverConnection = new SqlConnection(ServerConnectionString);
                 serverConnection.Open();
-                SqlCommand cmd3 = serverConnection.CreateCommand();
-                cmd3.CommandText = string.Format("DROP Login {0}", QuoteName(Username.Text));
-                cmd3.ExecuteNonQuery();
+                SqlCommand serverCommand = serverConnection.CreateCommand();
+                serverCommand.CommandText = string.Format("DROP Login {0}", QuoteName(Username.Text));
+                serverCommand.ExecuteNonQuery();
 
                 target.Close();
                 serverConnection.Close();
