@@ -777,7 +777,7 @@ namespace MigrateSQLToAzure
             if (LocalServer) SourcePassword = "<local-sa-password>";
             else SourcePassword = "<azure-user-password>";
 
-            if ((!LocalServer))
+            if (!LocalServer)
             {
                 // User ID is argument 1, the text of UserConnection, and TrustServerCertificate is
                 // False from argument 5.
@@ -838,7 +838,7 @@ namespace MigrateSQLToAzure
 
                     if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
                     {
-                        col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+                        col.Length = (int)dr["CHARACTER_OCTET_LENGTH"];
                     }
 
                     // CHARACTER_OCTET_LENGTH counts bytes and nvarchar stores 2 bytes per character,
@@ -864,7 +864,7 @@ namespace MigrateSQLToAzure
 
                 foreach (DataRow dr in dtIndexes.Rows)
                 {
-                    if ((dr["KeyType"] is DBNull == false))
+                    if (dr["KeyType"] is DBNull == false)
                     {
                         // Only index rows with KeyType 56 are taken as primary key columns. Each such
                         // column is flagged and added to the key named by INDEX_NAME.
@@ -959,9 +959,9 @@ namespace MigrateSQLToAzure
 
 
                 if (Errors > 0)
-                    AddMessage(("Data migration completed with errors"));
+                    AddMessage("Data migration completed with errors");
                 else
-                    AddMessage(("Data migration completed"));
+                    AddMessage("Data migration completed");
 
            
 
@@ -1029,7 +1029,7 @@ namespace MigrateSQLToAzure
 
                     if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
                     {
-                        col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+                        col.Length = (int)dr["CHARACTER_OCTET_LENGTH"];
                     }
 
                
@@ -1050,7 +1050,7 @@ namespace MigrateSQLToAzure
 
                 foreach (DataRow dr in dtIndexes.Rows)
                 {
-                    if ((dr["KeyType"] is DBNull == false))
+                    if (dr["KeyType"] is DBNull == false)
                     {
                         if (Convert.ToInt32(dr["KeyType"]) == 56)
                         {
@@ -1091,7 +1091,7 @@ namespace MigrateSQLToAzure
             if (LocalServer) SourcePassword = "<local-sa-password>";
             else SourcePassword = "<azure-user-password>";
 
-            if ((!LocalServer))
+            if (!LocalServer)
             {
                 // As in Transfer, User ID here is argument 1, the text of UserConnection.
                 SourceConnectionString = string.Format("Data Source={0};Initial Catalog={2};User ID={1};Password={3};Connect Timeout=360;Encrypt=True;TrustServerCertificate={5}", 
@@ -1174,7 +1174,7 @@ namespace MigrateSQLToAzure
 
                     if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
                     {
-                        col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+                        col.Length = (int)dr["CHARACTER_OCTET_LENGTH"];
                     }
 
 
@@ -1198,7 +1198,7 @@ namespace MigrateSQLToAzure
 
                 foreach (DataRow dr in dtIndexes.Rows)
                 {
-                    if ((dr["KeyType"] is DBNull == false))
+                    if (dr["KeyType"] is DBNull == false)
                     {
                         if (Convert.ToInt32(dr["KeyType"]) == 56)
                         {
@@ -1333,9 +1333,9 @@ namespace MigrateSQLToAzure
                 }
 
                 if (Errors > 0)
-                    AddMessage(("Data migration completed with errors"));
+                    AddMessage("Data migration completed with errors");
                 else
-                    AddMessage(("Data migration completed"));
+                    AddMessage("Data migration completed");
 
                 this.Invoke(new WriteRegistryValuesHandle(WriteRegistryValues));
             }
@@ -1830,7 +1830,7 @@ namespace MigrateSQLToAzure
             {
                 end = this.ConnectionStringBox.Text.IndexOf(";", serverIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
-                len = ("server=").Length;
+                len = "server=".Length;
                 rets = this.ConnectionStringBox.Text.Substring(serverIndex + len, end - len - serverIndex);
                 AzureServer.Text = rets;
             }
@@ -1839,7 +1839,7 @@ namespace MigrateSQLToAzure
             {
                 end = this.ConnectionStringBox.Text.IndexOf(";", passwordIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
-                len = ("password=").Length;
+                len = "password=".Length;
                 string password = this.ConnectionStringBox.Text.Substring(passwordIndex + len, end - len - passwordIndex);
                 Password.Text = "";
             }
@@ -1848,7 +1848,7 @@ namespace MigrateSQLToAzure
             {
                 end = this.ConnectionStringBox.Text.IndexOf(";", databaseIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
-                len = ("database=").Length;
+                len = "database=".Length;
                 string db = this.ConnectionStringBox.Text.Substring(databaseIndex + len, end - len - databaseIndex);
                 AzureDatabase.Text = db;
             }
@@ -1858,7 +1858,7 @@ namespace MigrateSQLToAzure
             {
                 end = this.ConnectionStringBox.Text.IndexOf(";", userIdIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
-                len = ("user id=").Length;
+                len = "user id=".Length;
                 string uid = this.ConnectionStringBox.Text.Substring(userIdIndex + len, end - len - userIdIndex);
                 Username.Text = uid;
             }
@@ -1871,7 +1871,7 @@ namespace MigrateSQLToAzure
             {
                 end = this.ConnectionStringBox.Text.IndexOf(";", encryptIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
-                len = ("encrypt=").Length;
+                len = "encrypt=".Length;
                 bool encrypt;
                 bool.TryParse(this.ConnectionStringBox.Text.Substring(encryptIndex + len, end - len - encryptIndex), out encrypt);
                 Encrypted.Checked = encrypt;
@@ -1883,7 +1883,7 @@ namespace MigrateSQLToAzure
             {
                 end = this.ConnectionStringBox.Text.IndexOf(";", certificateIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
-                len = ("certificate=").Length;
+                len = "certificate=".Length;
                 bool certificate;
                 bool.TryParse(this.ConnectionStringBox.Text.Substring(certificateIndex + len, end - len - certificateIndex), out certificate);
                 CertificateCheck.Checked = certificate;
@@ -1895,7 +1895,7 @@ namespace MigrateSQLToAzure
             {
                 end = this.ConnectionStringBox.Text.IndexOf(";", timeoutIndex);
                 if (end == -1) end = this.ConnectionStringBox.Text.Length;
-                len = ("timeout=").Length;
+                len = "timeout=".Length;
                 string timeout = this.ConnectionStringBox.Text.Substring(timeoutIndex + len, end - len - timeoutIndex);
                 TimeOutBox.Text = timeout;
             }
@@ -1962,7 +1962,7 @@ namespace MigrateSQLToAzure
 
                     if (!(dr["CHARACTER_OCTET_LENGTH"] is DBNull))
                     {
-                        col.Length = ((int)dr["CHARACTER_OCTET_LENGTH"]);
+                        col.Length = (int)dr["CHARACTER_OCTET_LENGTH"];
                     }
 
                     if (datatype == "varchar")
@@ -1981,7 +1981,7 @@ namespace MigrateSQLToAzure
 
                 foreach (DataRow dr in dtIndexes.Rows)
                 {
-                    if ((dr["KeyType"] is DBNull == false))
+                    if (dr["KeyType"] is DBNull == false)
                     {
                         if (Convert.ToInt32(dr["KeyType"]) == 56)
                         {
