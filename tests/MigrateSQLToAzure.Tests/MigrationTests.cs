@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MigrateSQLToAzure.Tests
 {
-    public class JobTests
+    public class MigrationTests
     {
         public const string Azure = "Data Source=tcp:localhost,1433;Initial Catalog=orderserver;User ID=arionserver;Password=<azure-admin-password>;Encrypt=True;TrustServerCertificate=False";
         public const string Local = @"Data Source=localhost\SQLEXPRESS;Initial Catalog=orderserver;User ID=sa;Password=<local-sa-password>";
