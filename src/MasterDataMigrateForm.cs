@@ -752,8 +752,6 @@ namespace MigrateSQLToAzure
                     }
 
 
-                    serverConnection.Close();
-                    database.Close();
 
                     return true;
                 }
@@ -2044,9 +2042,6 @@ namespace MigrateSQLToAzure
                 serverCommand.CommandText = string.Format("DROP Login {0}", QuoteName(Username.Text));
                 serverCommand.ExecuteNonQuery();
 
-                target.Close();
-                serverConnection.Close();
-                database.Close();
 
 
                 AddMessage("Drop data completed");
